@@ -5,6 +5,7 @@ namespace TalbeRa
 {
     /// <summary>
     /// Global hotkey backend abstraction. Real implementation wraps Win32 RegisterHotKey.
+    /// Backend for global hotkeys; registrations are keyed by window handle plus id.
     /// </summary>
     internal interface IHotkeyBackend
     {
@@ -13,6 +14,10 @@ namespace TalbeRa
         /// program.
         /// </summary>
         bool Register(IntPtr windowHandle, int id, uint modifiers, uint virtualKey);
+
+        /// <summary>
+        /// Pass the same handle and id used when registering.
+        /// </summary>
         bool Unregister(IntPtr windowHandle, int id);
     }
 
@@ -47,8 +52,9 @@ namespace TalbeRa
         /// </summary>
         public HotkeyMessageWindow()
         {
-            // Bare NativeWindow handle with default CreateParams; destroyed on dispose.
-            CreateHandle(new CreateParams());
+            // Bare NativeWindow handle with default CreateParams and an empty caption (Mono throws
+            // on a null one); destroyed on dispose.
+            CreateHandle(new CreateParams { Caption = string.Empty });
         }
 
         protected override void WndProc(ref Message m)

@@ -29,10 +29,11 @@ namespace TalbeRa
                 // Empty or null falls back to the local console; a whitespace-only URL is trimmed
                 // to empty and passed to Process.Start, which fails and is logged.
                 string target = string.IsNullOrEmpty(url) ? "http://127.0.0.1:3080" : url.Trim();
-                var psi = new ProcessStartInfo(target);
-                // Needed so the URL is opened by the default browser rather than treated as an
-                // executable path; on .NET Framework this is also the default.
-                psi.UseShellExecute = true;
+                bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+                var psi = unix ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") : new ProcessStartInfo(target);
+                // Shell execute opens the URL in the default browser on Windows; Mono's shell
+                // execute never reaches xdg-open for a URL, so on Unix xdg-open is started directly.
+                psi.UseShellExecute = !unix;
                 Process.Start(psi);
                 return true;
             }
