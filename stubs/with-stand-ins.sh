@@ -7,21 +7,17 @@ stubs="$(cd "$(dirname "$0")" && pwd)"
 export PATH="$stubs/bin:$PATH"
 export ALSA_CONFIG_PATH="$stubs/asound.conf"
 export TALBERA_PROJECT_DIR="${TALBERA_PROJECT_DIR-$stubs/status-agent}"
-export MONO_IOMAP=all
 pids=()
 if [ -z "$DISPLAY" ]; then
     n=77
     while [ -e "/tmp/.X11-unix/X$n" ] || [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
     Xvfb ":$n" -screen 0 1280x800x24 -noreset -nolisten tcp >/dev/null 2>&1 &
     pids+=($!)
-    for _ in $(seq 100); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
     export DISPLAY=":$n"
+    for _ in $(seq 100); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 0.1; done
     trayer --edge bottom --align right --widthtype request --height 24 >/dev/null 2>&1 &
     pids+=($!)
-    for _ in $(seq 100); do
-        xdotool search --classname trayer >/dev/null 2>&1 && break
-        sleep 0.1
-    done
+    for _ in $(seq 100); do xdotool search --classname trayer >/dev/null 2>&1 && break; sleep 0.1; done
     echo "with-stand-ins: DISPLAY=$DISPLAY" >&2
 fi
 "$@"
