@@ -20,7 +20,11 @@ if [ -z "$DISPLAY" ]; then
     for _ in $(seq 100); do xdotool search --classname trayer >/dev/null 2>&1 && break; sleep 0.1; done
     echo "with-stand-ins: DISPLAY=$DISPLAY" >&2
 fi
-"$@"
-rc=$?
-for ((i = ${#pids[@]} - 1; i >= 0; i--)); do kill "${pids[i]}" 2>/dev/null; sleep 0.2; done
-exit $rc
+stop() {
+    for ((i = ${#pids[@]} - 1; i >= 0; i--)); do kill "${pids[i]}" 2>/dev/null; sleep 0.2; done
+}
+trap stop EXIT
+"$@" &
+child=$!
+trap 'kill $child 2>/dev/null; exit 143' INT TERM
+wait $child
