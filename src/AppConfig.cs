@@ -190,11 +190,7 @@ namespace TalbeRa
             color = Color.Empty;
             try
             {
-                if (string.IsNullOrEmpty(text) || text.Trim().Length == 0)
-                {
-                    return false;
-                }
-                color = ColorTranslator.FromHtml(text.Trim());
+                color = ColorTranslator.FromHtml(text == null ? string.Empty : text.Trim());
                 return !color.IsEmpty;
             }
             catch (Exception)

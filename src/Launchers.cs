@@ -27,7 +27,7 @@ namespace TalbeRa
             try
             {
                 // Empty or null falls back to the local console; a whitespace-only URL is trimmed
-                // to empty and passed to Process.Start, which fails and is logged.
+                // to empty and passed on as is (on Windows Process.Start then fails and is logged).
                 string target = string.IsNullOrEmpty(url) ? "http://127.0.0.1:3080" : url.Trim();
                 bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
                 var psi = unix ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") : new ProcessStartInfo(target);

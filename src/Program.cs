@@ -14,8 +14,8 @@ namespace TalbeRa
         {
             try
             {
-                Options options = Options.Parse(args);
                 Log.Info("启动参数: " + string.Join(" ", args));
+                Options options = Options.Parse(args);
                 if (!string.IsNullOrEmpty(options.RenderIconsDir))
                 {
                     return DebugModes.RenderIcons(options);

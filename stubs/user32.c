@@ -167,7 +167,7 @@ int RegisterHotKey(uintptr_t hwnd, int id, unsigned int modifiers, unsigned int 
     int slot = -1;
     for (int i = 0; i < MAX_HOTKEYS && code != 0; i++) {
         if (hotkeys[i].used && hotkeys[i].code == code && hotkeys[i].mask == mask) {
-            slot = -1;
+            slot = -1; /* already held by another registration, as Windows refuses it too */
             break;
         }
         if (!hotkeys[i].used && slot < 0) slot = i;

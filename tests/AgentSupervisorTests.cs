@@ -25,6 +25,13 @@ namespace TalbeRa.Tests
             return Field<Process>(agent, "_process").Id;
         }
 
+        /// <summary>Makes the last start look more than the 10 s backoff ago.</summary>
+        private static void RewindBackoff(AgentSupervisor agent)
+        {
+            typeof(AgentSupervisor).GetField("_lastStartTick", System.Reflection.BindingFlags.Instance
+                | System.Reflection.BindingFlags.NonPublic).SetValue(agent, Environment.TickCount - 10001);
+        }
+
         private static bool Exited(int pid)
         {
             try
@@ -74,14 +81,12 @@ namespace TalbeRa.Tests
                 agent.EnsureRunning(false);
                 Assert.False(agent.IsRunning);
 
-                typeof(AgentSupervisor).GetField("_lastStartTick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .SetValue(agent, Environment.TickCount - 10001);
+                RewindBackoff(agent);
                 agent.EnsureRunning(false);
                 int second = Pid(agent);
                 Assert.NotEqual(first, second);
 
-                typeof(AgentSupervisor).GetField("_lastStartTick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .SetValue(agent, Environment.TickCount - 10001);
+                RewindBackoff(agent);
                 agent.EnsureRunning(true);
                 Assert.NotEqual(second, Pid(agent));
                 Assert.True(WaitFor(() => Exited(second)));

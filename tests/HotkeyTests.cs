@@ -122,10 +122,7 @@ namespace TalbeRa.Tests
 
             public string Press(Keys keys)
             {
-                Message msg = new Message();
-                object[] args = { msg, keys };
-                Assert.True((bool)Form.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance
-                    | System.Reflection.BindingFlags.NonPublic).Invoke(Form, args));
+                Assert.True((bool)Call(Form, "ProcessCmdKey", new Message(), keys));
                 return Field<TextBox>(Form, "_captureBox").Text + " | " + Field<Label>(Form, "_statusLabel").Text;
             }
 

@@ -182,7 +182,6 @@ namespace TalbeRa.Tests
         [Fact]
         public void TestNotifyPopsTheApprovalBalloonThroughTheAlertPath()
         {
-            _config = null;
             Start(Path.Combine(Root, "none.json"), "approval");
             Pump(1200);
             Assert.Equal(1, LogCount("气泡通知(审批): 有操作在等你批准：pwsh · DSH状态托盘监控工具"));
