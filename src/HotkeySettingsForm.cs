@@ -140,6 +140,7 @@ namespace TalbeRa
 
         private void SetCaptureDisplay(string text)
         {
+            _displayText = text ?? string.Empty;
             if (string.IsNullOrEmpty(text))
             {
                 _captureBox.Text = "按下快捷键…";
@@ -230,7 +231,14 @@ namespace TalbeRa
         {
             try
             {
-                // Saving with nothing captured clears the stored hotkey, same as the Clear button.
+                // Saving with nothing captured and the box not cleared keeps the saved hotkey; closing
+                // re-registers it.
+                if (_captured == null && _displayText.Length > 0)
+                {
+                    this.Close();
+                    return;
+                }
+                // Saving after the capture was cleared clears the stored hotkey, same as the Clear button.
                 if (_captured == null)
                 {
                     _manager.Unregister();

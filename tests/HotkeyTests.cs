@@ -160,12 +160,20 @@ namespace TalbeRa.Tests
         }
 
         [Fact]
-        public void SettingsDialogCancelRestoresAndClearEmpties()
+        public void SettingsDialogCancelOrUnchangedSaveRestoresAndClearEmpties()
         {
             using (Dialog dialog = new Dialog(DataDir, "Ctrl+Alt+S"))
             {
                 dialog.Press(Keys.K | Keys.Control);
                 dialog.Click("_cancelButton");
+                Assert.Equal(new[] { "Ctrl+Alt+83" }, dialog.Backend.Active);
+                Assert.Equal("Ctrl+Alt+S", AppConfig.Load(DataDir).Hotkey);
+            }
+            using (Dialog dialog = new Dialog(DataDir, "Ctrl+Alt+S"))
+            {
+                dialog.Press(Keys.K | Keys.Control);
+                dialog.Press(Keys.Escape);
+                dialog.Click("_saveButton");
                 Assert.Equal(new[] { "Ctrl+Alt+83" }, dialog.Backend.Active);
                 Assert.Equal("Ctrl+Alt+S", AppConfig.Load(DataDir).Hotkey);
             }
