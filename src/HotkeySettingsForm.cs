@@ -140,7 +140,7 @@ namespace TalbeRa
 
         private void SetCaptureDisplay(string text)
         {
-            _displayText = text ?? string.Empty;
+            _displayText = text;
             if (string.IsNullOrEmpty(text))
             {
                 _captureBox.Text = "按下快捷键…";
