@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace TalbeRa
 {
