@@ -79,14 +79,14 @@ namespace TalbeRa
             try
             {
                 AppConfig config = AppConfig.Load(Paths.DataDir);
-                string statusPath = System.IO.Path.Combine(Paths.DataDir, "status.json");
+                string statusPath = Path.Combine(Paths.DataDir, "status.json");
                 if (options != null && !string.IsNullOrEmpty(options.StatusPath))
                 {
                     try
                     {
                         // An invalid path falls back to the raw text; TryLoadStatus then simply
                         // finds no file.
-                        statusPath = System.IO.Path.GetFullPath(options.StatusPath);
+                        statusPath = Path.GetFullPath(options.StatusPath);
                     }
                     catch
                     {
@@ -185,11 +185,11 @@ namespace TalbeRa
         {
             try
             {
-                if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
+                if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 {
                     return null;
                 }
-                string text = System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8);
+                string text = File.ReadAllText(path, System.Text.Encoding.UTF8);
                 if (text == null || text.Trim().Length == 0)
                 {
                     return null;

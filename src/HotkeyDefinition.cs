@@ -120,15 +120,11 @@ namespace TalbeRa
                 }
                 else
                 {
-                    uint mapped;
-                    string canonical;
-                    if (!TryMapKeyName(token, out mapped, out canonical))
+                    if (!TryMapKeyName(token, out vk, out normalizedKey))
                     {
                         error = "不支持的按键: " + tokens[i];
                         return false;
                     }
-                    vk = mapped;
-                    normalizedKey = canonical;
                 }
             }
 
@@ -173,13 +169,13 @@ namespace TalbeRa
                 char c = upper[0];
                 if (c >= 'A' && c <= 'Z')
                 {
-                    virtualKey = (uint)c;
+                    virtualKey = c;
                     canonicalName = c.ToString();
                     return true;
                 }
                 if (c >= '0' && c <= '9')
                 {
-                    virtualKey = (uint)c;
+                    virtualKey = c;
                     canonicalName = c.ToString();
                     return true;
                 }
