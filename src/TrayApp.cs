@@ -10,7 +10,7 @@ namespace TalbeRa
     // 托盘应用主类。关键不变量：
     //   1. 不能静默“什么都不做”——每次刷新都落日志、异常全记录；
     //   2. NotifyIcon 由本类创建并独占，绝不在别处创建/释放第二个图标；
-    //   3. 状态引擎（node.exe + agent.mjs）由 GUI 启动并守护，退出时一起停掉。
+    //   3. 状态引擎（node.exe + status-agent.mjs）由 GUI 启动并守护，退出时一起停掉。
     internal sealed class TrayApp : ApplicationContext
     {
         /// <summary>
