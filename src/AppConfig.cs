@@ -15,8 +15,7 @@ namespace TalbeRa
     {
         public const string FileName = "config.json";
 
-        private static readonly string[] ColorStates = new[] { "working", "approval", "idle", "offline" };
-        private static readonly string[] DefaultColors = new[] { "#2F80ED", "#F2994A", "#27AE60", "#9AA0A6" };
+        private const string DefaultOfflineColor = "#9AA0A6";
 
         private readonly Dictionary<string, string> _colors;
         private string _hotkey;
@@ -34,11 +33,13 @@ namespace TalbeRa
             NotifyApproval = true;
             PlaySound = true;
             SoundFile = "alert.wav";
-            _colors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 0; i < ColorStates.Length; i++)
+            _colors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
-                _colors[ColorStates[i]] = DefaultColors[i];
-            }
+                { "working", "#2F80ED" },
+                { "approval", "#F2994A" },
+                { "idle", "#27AE60" },
+                { "offline", DefaultOfflineColor },
+            };
         }
 
         /// <summary>Global hotkey combo such as "Ctrl+Alt+S"; empty when none. Never null.</summary>
@@ -79,7 +80,7 @@ namespace TalbeRa
             {
                 return color;
             }
-            return ColorTranslator.FromHtml(DefaultColors[3]);
+            return ColorTranslator.FromHtml(DefaultOfflineColor);
         }
 
         /// <summary>Reads config.json; a missing or broken file gives the defaults (a broken one is logged).</summary>
